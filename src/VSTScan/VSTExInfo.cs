@@ -13,14 +13,13 @@ namespace VSTScan
     {
         public VSTExInfo(FileVersionInfo fvi)
         {
-            // Requires the internal name, company name and comments to be present, and the
-            // internal name and company name to start with the fixed prefixes tested here. When
-            // this is false, every other property keeps its default.
+            // Requires the internal name, company name and comments to be present, the company
+            // name to start with "TelleTix" and the internal name with one of the wrapper
+            // prefixes. When this is false, every other property keeps its default.
             IsVSTEx =
                 null != fvi.InternalName
                 && fvi.InternalName.StartsWith("V")
                 && null != fvi.CompanyName
-                && fvi.CompanyName.StartsWith("Z")
                 && null != fvi.Comments
                 && fvi.CompanyName.StartsWith("TelleTix")
                 && (fvi.InternalName.StartsWith("VeeSTeeEx-")
