@@ -184,7 +184,8 @@ namespace VSTScan
                     {
                         // Reader and writer both use UTF-16 (Encoding.Unicode). AutoFlush sends
                         // each line at once, so it is already written when WaitForPipeDrain waits
-                        // for the server to read it.
+                        // for the server to read it; only Windows has WaitForPipeDrain, elsewhere
+                        // it throws PlatformNotSupportedException and is skipped.
                         using (StreamWriter sw = new StreamWriter(pipeClient, Encoding.Unicode))
                         {
                             sw.AutoFlush = true;
@@ -201,14 +202,10 @@ namespace VSTScan
                                 string str;
                                 try
                                 {
-                                    // ReadLine blocks for one line, then Peek pulls in any lines
-                                    // already waiting and joins them with no separator, so a
-                                    // message spread over several lines is handled as one string.
+                                    // Each message of the server is one line. Peek is not used
+                                    // to look for more: on a pipe it blocks until the server
+                                    // writes again, while the server waits for this answer.
                                     str = sr.ReadLine();
-                                    while (sr.Peek() >= 0)
-                                    {
-                                        str += sr.ReadLine();
-                                    }
                                 }
                                 catch (Exception)
                                 {
@@ -242,7 +239,7 @@ namespace VSTScan
                                         }
                                         try
                                         {
-                                            pipeClient.WaitForPipeDrain();
+                                            if (OperatingSystem.IsWindows()) pipeClient.WaitForPipeDrain();
                                         }
                                         catch (Exception)
                                         {
@@ -268,7 +265,7 @@ namespace VSTScan
                                         }
                                         try
                                         {
-                                            pipeClient.WaitForPipeDrain();
+                                            if (OperatingSystem.IsWindows()) pipeClient.WaitForPipeDrain();
                                         }
                                         catch (Exception)
                                         {
@@ -376,7 +373,7 @@ namespace VSTScan
                                                         }
                                                         try
                                                         {
-                                                            pipeClient.WaitForPipeDrain();
+                                                            if (OperatingSystem.IsWindows()) pipeClient.WaitForPipeDrain();
                                                         }
                                                         catch (Exception)
                                                         {

@@ -302,9 +302,9 @@ namespace VSTScan
                     strExesDir = exeDir;
                 }
             }
-            // Joined with a backslash, giving the same VSTCheck file names that
+            // Joined with Path.Combine, giving the same VSTCheck file names that
             // VerifyCheckExesDirPath looks for.
-            string strStartFilePath = strExesDir + "\\VSTCheck" + strPre + strArch + ".exe";
+            string strStartFilePath = Path.Combine(strExesDir, "VSTCheck" + strPre + strArch + ".exe");
             var useConsole = false;
             bool redirectStandardOutput = false;
             if (useConsole)
