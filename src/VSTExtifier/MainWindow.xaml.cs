@@ -147,7 +147,7 @@ namespace VSTExtifier
 													}
 													else
 													{
-														string newHeader_tmp = actualHeader_tmp.Substring(0, actualHeader_tmp.Length - (" (" + j + ")").Length);
+														string newHeader_tmp = actualHeader_tmp + " (" + (j + 1) + ")";
 														column_tmp.Header = newHeader_tmp;
 														break;
 													}
@@ -405,12 +405,12 @@ namespace VSTExtifier
 
 		private void OnKeyDownHandler(object sender, KeyEventArgs e)
 		{
-			setKeyPressed(e.Key, true);
+			setKeyPressed(e.Key == Key.System ? e.SystemKey : e.Key, true);
 		}
 
 		public void OnKeyUpHandler(object sender, KeyEventArgs e)
 		{
-			setKeyPressed(e.Key, false);
+			setKeyPressed(e.Key == Key.System ? e.SystemKey : e.Key, false);
 		}
 
 		/// <summary>
