@@ -967,17 +967,18 @@ namespace VSTScan
                             {
                                 string NameWithouthExt = System.IO.Path.GetFileNameWithoutExtension(s);
                                 bool isOK = true;
-                                // Every include pattern must match somewhere in the name without
-                                // extension. For example, with "Synth" and "x64", "Synth_x64"
-                                // passes but "Synth" does not, since Regex.Match searches anywhere
-                                // in the text unless a pattern is anchored.
+                                // At least one include pattern must match somewhere in the name
+                                // without extension, as in the multi-threaded scanner. For example,
+                                // "Synth" or "Piano" admits "GrandPiano", since Regex.Match searches
+                                // anywhere in the text unless a pattern is anchored.
                                 if (IncludeRegEx != null)
                                 {
+                                    isOK = false;
                                     foreach (var miR in IncludeRegEx)
                                     {
-                                        if (!(miR.Match(NameWithouthExt).Success))
+                                        if (miR.Match(NameWithouthExt).Success)
                                         {
-                                            isOK = false;
+                                            isOK = true;
                                             break;
                                         }
                                     }
@@ -987,7 +988,7 @@ namespace VSTScan
                                     }
                                 }
                                 // Any single matching exclude pattern drops the file, even if it
-                                // passed all include patterns.
+                                // passed the include patterns.
                                 if (ExcludeRegEx != null)
                                 {
                                     foreach (var miR in ExcludeRegEx)
@@ -1080,9 +1081,21 @@ namespace VSTScan
                     {
                         progressInfoCallback(new ProgressInfo(ProgressInfo.Action.ScanningFile, new FileInfo(dll).Name, what));
                     }
-                    // Exceptions from Scan are not caught here; they end this worker's task, and
-                    // the remaining workers keep draining the queue.
-                    VSTInfo? File = Scan(dll, scanType, returnInfoIfNoVST, getExtendedInfo, getVSTExInfo, getBasicInfo, cancellationToken, checkExesDirPath, what, pipeConnectTimeoutInMS);
+                    // As in the single-threaded scanner, an exception from Scan becomes an entry
+                    // when returnInfoIfNoVST is set and is dropped otherwise, so this worker goes
+                    // on with the queue.
+                    VSTInfo? File = null;
+                    try
+                    {
+                        File = Scan(dll, scanType, returnInfoIfNoVST, getExtendedInfo, getVSTExInfo, getBasicInfo, cancellationToken, checkExesDirPath, what, pipeConnectTimeoutInMS);
+                    }
+                    catch (Exception e)
+                    {
+                        if (returnInfoIfNoVST)
+                        {
+                            File = new VSTInfo(dll, e, "", false, false);
+                        }
+                    }
                     if (File != null)
                     {
                         dllsScanned.Add(File);
@@ -1115,8 +1128,8 @@ namespace VSTScan
             , ushort pipeConnectTimeoutInMS
         )
         {
-            // Same compilation of include and exclude patterns as in the single-threaded scanner;
-            // the matching rules applied to them further down are not the same.
+            // Same compilation of include and exclude patterns, and the same matching rules, as in
+            // the single-threaded scanner.
             Regex[]? IncludeRegEx = null;
             Regex[]? ExcludeRegEx = null;
             bool UseRegEx = false;
@@ -1144,6 +1157,10 @@ namespace VSTScan
                     }
                 }
             }
+            // The producer and the workers watch a token that is also cancelled when the caller
+            // stops enumerating early, so that they stop walking and starting helpers as well.
+            CancellationTokenSource stopSource = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken);
+            cancellationToken = stopSource.Token;
             // Unbounded queue between the producer task and the workers; paths are added as fast
             // as directories can be listed.
             BlockingCollection<string> dllsToScan = new BlockingCollection<string>();
@@ -1228,7 +1245,7 @@ namespace VSTScan
                                         {
                                             string NameWithouthExt = System.IO.Path.GetFileNameWithoutExtension(s);
                                             bool isOK;
-                                            // Here a file passes when at least one include pattern
+                                            // A file passes when at least one include pattern
                                             // matches; for example, "Synth" or "Piano" admits
                                             // "GrandPiano". Any matching exclude pattern then
                                             // drops it.
@@ -1310,39 +1327,46 @@ namespace VSTScan
 
             // Consumer loop on the caller's thread. It polls for results every 10 ms, calls
             // triggerCancellationCallback each round and yields each result as it arrives.
-            while (!dllsScanned.IsCompleted)
+            try
             {
-                if (triggerCancellationCallback != null)
+                while (!dllsScanned.IsCompleted)
                 {
-                    triggerCancellationCallback(triggerCancellationCallbackData);
-                }
-                try
-                {
-                    // Cancellation makes TryTake throw OperationCanceledException and ends the
-                    // enumeration at once, without waiting for the workers. Those stop on their
-                    // own once they observe the token.
-                    dllsScanned.TryTake(out VstInfo, 10, cancellationToken);
-                }
-                catch (InvalidOperationException)
-                {
-                    break;
-                }
-                catch (OperationCanceledException)
-                {
-                    break;
-                }
+                    if (triggerCancellationCallback != null)
+                    {
+                        triggerCancellationCallback(triggerCancellationCallbackData);
+                    }
+                    try
+                    {
+                        // Cancellation makes TryTake throw OperationCanceledException and ends the
+                        // enumeration at once, without waiting for the workers. Those stop on their
+                        // own once they observe the token.
+                        dllsScanned.TryTake(out VstInfo, 10, cancellationToken);
+                    }
+                    catch (InvalidOperationException)
+                    {
+                        break;
+                    }
+                    catch (OperationCanceledException)
+                    {
+                        break;
+                    }
 
-                if (VstInfo != null)
-                {
-                    yield return VstInfo;
-                }
+                    if (VstInfo != null)
+                    {
+                        yield return VstInfo;
+                    }
 
-                // Checked after each take, so results a worker added just before finishing are
-                // still drained before IsCompleted becomes true.
-                if (Tasks.All(task => task.IsCompleted))
-                {
-                    dllsScanned.CompleteAdding();
+                    // Checked after each take, so results a worker added just before finishing are
+                    // still drained before IsCompleted becomes true.
+                    if (Tasks.All(task => task.IsCompleted))
+                    {
+                        dllsScanned.CompleteAdding();
+                    }
                 }
+            }
+            finally
+            {
+                stopSource.Cancel();
             }
 
         }
@@ -1373,6 +1397,12 @@ namespace VSTScan
         internal static class IOHelper
         {
             /// <summary>
+            /// A folder that cannot be opened is listed, but not walked into, so one inaccessible
+            /// folder does not end the walk; hidden and system folders are walked as well.
+            /// </summary>
+            private static readonly EnumerationOptions SkipInaccessible = new EnumerationOptions { IgnoreInaccessible = true, AttributesToSkip = 0 };
+
+            /// <summary>
             /// Enumerate directories with controlled depth.
             /// </summary>
             /// <param name="startDirectory">Start path.</param>
@@ -1387,15 +1417,14 @@ namespace VSTScan
                     // children. At 0 just the immediate subdirectories are returned. A positive
                     // value concatenates, for each child, IEnumerableExt.Yield(dir) and the
                     // recursive listing of that child.
-                    var directories = Directory.EnumerateDirectories(startDirectory);
+                    var directories = Directory.EnumerateDirectories(startDirectory, "*", SkipInaccessible);
 
                     //only traverse deeper if depth is non zero or still has value
                     if (depth > 0 && directories.Any())
                     {
                         // The recursive calls, including their Any() tests, run while this chain
                         // is built, not while it is consumed. Every folder down to the limit is
-                        // therefore listed, and any access error raised, before the first
-                        // subdirectory reaches the caller.
+                        // therefore listed before the first subdirectory reaches the caller.
                         var subDirectories = Enumerable.Empty<string>();
                         foreach (var dir in directories)
                         {
@@ -1424,11 +1453,11 @@ namespace VSTScan
                 }
                 switch (depth)
                 {
-                    // -1 hands the rest of the walk to SearchOption.AllDirectories, which yields
+                    // -1 hands the rest of the walk to a recursive enumeration, which yields
                     // every subdirectory of the tree after the start directory.
                     case -1:
                         yield return startDirectory;
-                        foreach (var directory in System.IO.Directory.EnumerateDirectories(startDirectory, "*", SearchOption.AllDirectories))
+                        foreach (var directory in System.IO.Directory.EnumerateDirectories(startDirectory, "*", new EnumerationOptions { IgnoreInaccessible = true, AttributesToSkip = 0, RecurseSubdirectories = true }))
                         {
                             yield return directory;
                         }

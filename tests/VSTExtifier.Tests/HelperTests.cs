@@ -38,5 +38,21 @@ namespace VSTExtifier.Tests
             Assert.False(info.IsVST);
             Assert.Equal("The VST plugin does neither have the function 'VSTPluginMain' nor 'main'.", info.Exception.Message);
         }
+
+        [Fact]
+        public void ParallelScanGoesOnWhenTheHelperCannotStart()
+        {
+            string helperDir = Fixtures.NewDir(), dir = Fixtures.NewDir();
+            System.IO.File.WriteAllText(System.IO.Path.Combine(helperDir, "VSTCheck64.exe"), "");
+            foreach (string name in new[] { "a.dll", "b.dll", "c.dll" })
+            {
+                Fixtures.Native(dir, name, false, "VSTPluginMain");
+            }
+
+            var found = VSTScan.VSTScan.ScanDir(dir, ScanType.Only64Bit, 0, true, NoOfScanTasks: 2, checkExesDirPath: helperDir).ToList();
+
+            Assert.Equal(3, found.Count);
+            Assert.All(found, info => Assert.False(info.IsVST));
+        }
     }
 }

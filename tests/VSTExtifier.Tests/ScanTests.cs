@@ -148,6 +148,8 @@ namespace VSTExtifier.Tests
             Assert.Equal("a,b,c", Names(2));
             Assert.Equal("a,c", Names(-1, 1, new[] { "^[ac]$" }));
             Assert.Equal(Names(-1, 1, new[] { "^[ac]$" }), Names(-1, 0, new[] { "^[ac]$" }));
+            // A file passes when any include pattern matches, whatever the number of scan tasks.
+            Assert.Equal("a,c", Names(-1, 1, new[] { "^a$", "^c$" }));
         }
     }
 }
