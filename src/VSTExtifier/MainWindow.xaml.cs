@@ -944,17 +944,23 @@ namespace VSTExtifier
 					{
 						progressInfoCallback?.Invoke(new ProgressInfo(ProgressInfo.Action.ScanningFile, dll.Item3 != null ? dll.Item3 : "???", "VST plugin"));
 
-						info = VSTScan.VSTScan.Scan(
-							dll.Item2,
-							dll.Item1.Is32Bit ? VSTScan.ScanType.Only32Bit : VSTScan.ScanType.Only64Bit,
-							false,
-							true,
-							false,
-							true,
-							default,
-							checkExesDirPath,
-							"VST plugin",
-							1000);
+						// A plugin that cannot be checked, as when its helper fails to start, is
+						// handled like one that is no plugin, so this consumer goes on.
+						try
+						{
+							info = VSTScan.VSTScan.Scan(
+								dll.Item2,
+								dll.Item1.Is32Bit ? VSTScan.ScanType.Only32Bit : VSTScan.ScanType.Only64Bit,
+								false,
+								true,
+								false,
+								true,
+								default,
+								checkExesDirPath,
+								"VST plugin",
+								1000);
+						}
+						catch (Exception) { }
 					}
 
 					dllsScanned.Add(new Tuple<VSTInfo, VSTInfo?>(dll.Item1, info));
@@ -1328,12 +1334,13 @@ namespace VSTExtifier
 
 				bool optionUseBitnessInExName = false;
 				bool optionUseSubDirForEx = true;
-				bool createSubDir = false;
+				// LvVSTs.Items is the filtered view, so rows hidden by the filter are not
+				// processed even when checked. It belongs to the UI thread, so its rows are
+				// taken here and the worker walks that copy.
+				var items = LvVSTs.Items.Cast<object>().ToList();
 				await Task.Run(() =>
 				{
-					// LvVSTs.Items is the filtered view, so rows hidden by the filter are not
-					// processed even when checked.
-					foreach (var item in LvVSTs.Items)
+					foreach (var item in items)
 					{
 						if (item is VST VSTOrVSTEx)
 						{
@@ -1347,6 +1354,7 @@ namespace VSTExtifier
 
 									string directory_tmp = VSTOrVSTEx.DirectoryName;
 									string vstExName_tmp = VSTOrVSTEx.Name;
+									bool createSubDir = false;
 
 									if (!VSTOrVSTEx.IsVSTEx)
 									{
