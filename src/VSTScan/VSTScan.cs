@@ -547,7 +547,7 @@ namespace VSTScan
         /// <param name="Depth">Number of subdirectory levels to scan. If you want to scan all subdirectories, pass in -1.</param>
         /// <param name="returnInfoIfNoVST">True (default): return also information about plugins/ DLLS which aren't recognized as VST plugin. False: returns only VSTs.</param>
         /// <param name="Exclude">Optional string array of RegEx patterns to exclude files. If you don't pass in anything, then no exclude pattern will be used.</param>
-        /// <param name="Include">Optional string array of RegEx patterns files need to match to be included. If you don't pass in anything, then no include pattern will be used.</param>
+        /// <param name="Include">Optional string array of RegEx patterns; a file needs to match at least one of them to be included. If you don't pass in anything, then no include pattern will be used.</param>
         /// <param name="getExtendedInfo">Defines if the extended information should be retrieved from the plugins. Default value is true.</param>
         /// <param name="getVSTExInfo">Defines if the information taken from the files' version resources should be returned. Default value is false.</param>
         /// <param name="getBasicInfo">Defines if the basic information should be retrieved from the plugins. Default value is true.</param>
