@@ -347,7 +347,7 @@ namespace VSTExtifier
 				PbExtify.Content = "Update";
 			}
 
-			selectedVSTExInfo = new VSTExInfo(0, false, false, "Invalid", false);
+			selectedVSTExInfo = new VSTExInfo(0, false, false, VSTExInfo.BuildTypeInvalid, false);
 
 			// The helper folder path stays empty if the process path yields no directory.
 			string processDir = Path.GetDirectoryName(Environment.ProcessPath!)!;
@@ -541,7 +541,7 @@ namespace VSTExtifier
 			IsXP = false;
 			ReportsOwnUID = false;
 			IsDebug = false;
-			BuildType = "Invalid";
+			BuildType = VSTExInfo.BuildTypeInvalid;
 
 			if (Comments == null) return false;
 
@@ -577,7 +577,7 @@ namespace VSTExtifier
 		/// </summary>
 		private void ScanAvailable()
 		{
-			if (string.IsNullOrWhiteSpace(Environment.ProcessPath as string))
+			if (string.IsNullOrWhiteSpace(Environment.ProcessPath))
 			{
 				MessageBox.Show("Something went severly wrong here." + Environment.NewLine +
 					"The current process path seems to be void.");
@@ -608,7 +608,7 @@ namespace VSTExtifier
 			List<VST> vstexesFound = new List<VST>();
 
 			SortedSet<VSTExForUpdate> shownVSTExInfoItems = new SortedSet<VSTExForUpdate>();
-			foreach (var info in VSTScan.VSTScan.ScanDir(currentDirectory, VSTScan.ScanType.Both32And64Bit, 0, false, null,
+			foreach (var info in VSTScan.VSTScan.ScanDir(currentDirectory, VSTScan.ScanType.Both32And64Bit, VSTScan.ScanDirectories.TopOnly, false, null,
 				new string[]
 				{
 					"^VeeSTeeEx(XP)?-\\d{2}-\\w{1}-\\w{1}-\\d{1,2}.\\d{1,2}.\\d{1,2}.\\d{1,4}M? \\(\\w{4,12}\\)-\\d{8}-\\d{6}$",
@@ -618,7 +618,7 @@ namespace VSTExtifier
 				},
 				false, true, false, 0, null, null, default, null, "", "DLL", 500))
 			{
-				// The info argument is null because these rows only describe available wrappers
+				// No selected build is passed, because these rows only describe available wrappers
 				// and not scanned plugins.
 				vstexesFound.Add(new VST(info, null));
 			}
@@ -1243,7 +1243,7 @@ namespace VSTExtifier
 										VSTItems.Add(wrapped_vst_tmp);
 									}
 									//sets VSTEx variables of wrapped vst to what we scanned and thereby makes the item into a valid VST wrapper:
-									wrapped_vst_tmp.ExtifiedInfo = new VSTExInfo((info_tmp.VSTExVersion ?? 0) != 0 ? info_tmp.VSTExVersion ?? 1 : 1, info_tmp.VSTExReportsOwnUID, info_tmp.VSTExIsDebug, info_tmp.VSTExBuildType ?? "Invalid", info_tmp.VSTExIsXP);
+									wrapped_vst_tmp.ExtifiedInfo = new VSTExInfo((info_tmp.VSTExVersion ?? 0) != 0 ? info_tmp.VSTExVersion ?? 1 : 1, info_tmp.VSTExReportsOwnUID, info_tmp.VSTExIsDebug, info_tmp.VSTExBuildType ?? VSTExInfo.BuildTypeInvalid, info_tmp.VSTExIsXP);
 									wrapped_vst_tmp.VSTExName = Path.GetFileNameWithoutExtension(info_tmp.Name);
 									wrapped_vst_tmp.IsVSTExInSubDir = vstExIsInSubDir_tmp;
 								}
@@ -1263,8 +1263,8 @@ namespace VSTExtifier
 								if (vstEx_item_tmp != null)
 								{
 									// clear from temp (found vstex dictionary)
-									uint test1 = vstEx_item_tmp.ExtifiedInfo.Version == 0 ? 1u : vstEx_item_tmp.ExtifiedInfo.Version;
-									vst_tmp.ExtifiedInfo = new VSTExInfo(test1, vstEx_item_tmp.ExtifiedInfo.ReportsOwnUID, vstEx_item_tmp.ExtifiedInfo.IsDebug, vstEx_item_tmp.ExtifiedInfo.BuildType, vstEx_item_tmp.ExtifiedInfo.IsXP);
+									uint vstExVersion_tmp = vstEx_item_tmp.ExtifiedInfo.Version == 0 ? 1u : vstEx_item_tmp.ExtifiedInfo.Version;
+									vst_tmp.ExtifiedInfo = new VSTExInfo(vstExVersion_tmp, vstEx_item_tmp.ExtifiedInfo.ReportsOwnUID, vstEx_item_tmp.ExtifiedInfo.IsDebug, vstEx_item_tmp.ExtifiedInfo.BuildType, vstEx_item_tmp.ExtifiedInfo.IsXP);
 									vst_tmp.VSTExName = vstEx_item_tmp.Name;
 									vst_tmp.IsVSTExInSubDir = vstExIsInSubDir_tmp;
 									// Removed by its own lowercased full path, the same form as
@@ -1635,7 +1635,7 @@ namespace VSTExtifier
 		{
 			if (CbAvailableVSTExs.SelectedIndex == -1)
 			{
-				selectedVSTExInfo.Init(0, false, false, "Invalid", false);
+				selectedVSTExInfo.Init(0, false, false, VSTExInfo.BuildTypeInvalid, false);
 				return;
 			}
 
