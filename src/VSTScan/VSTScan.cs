@@ -564,7 +564,7 @@ namespace VSTScan
         (
               string Path
             , ScanType scanType = ScanType.Both32And64Bit
-            , short Depth = -1
+            , short Depth = ScanDirectories.All
             , bool returnInfoIfNoVST = true
             , string[]? Exclude = null
             , string[]? Include = null
@@ -1084,21 +1084,21 @@ namespace VSTScan
                     // As in the single-threaded scanner, an exception from Scan becomes an entry
                     // when returnInfoIfNoVST is set and is dropped otherwise, so this worker goes
                     // on with the queue.
-                    VSTInfo? File = null;
+                    VSTInfo? vstInfo = null;
                     try
                     {
-                        File = Scan(dll, scanType, returnInfoIfNoVST, getExtendedInfo, getVSTExInfo, getBasicInfo, cancellationToken, checkExesDirPath, what, pipeConnectTimeoutInMS);
+                        vstInfo = Scan(dll, scanType, returnInfoIfNoVST, getExtendedInfo, getVSTExInfo, getBasicInfo, cancellationToken, checkExesDirPath, what, pipeConnectTimeoutInMS);
                     }
                     catch (Exception e)
                     {
                         if (returnInfoIfNoVST)
                         {
-                            File = new VSTInfo(dll, e, "", false, false);
+                            vstInfo = new VSTInfo(dll, e, "", false, false);
                         }
                     }
-                    if (File != null)
+                    if (vstInfo != null)
                     {
-                        dllsScanned.Add(File);
+                        dllsScanned.Add(vstInfo);
                     }
                 }
             }
@@ -1447,7 +1447,7 @@ namespace VSTScan
             {
                 // Because this is an iterator, the range check throws on the first MoveNext rather
                 // than at the call.
-                if (depth < -1)
+                if (depth < ScanDirectories.All)
                 {
                     throw new ArgumentOutOfRangeException(nameof(depth), "Depth needs to be -1 (AllDirectories) or greater");
                 }
@@ -1455,7 +1455,7 @@ namespace VSTScan
                 {
                     // -1 hands the rest of the walk to a recursive enumeration, which yields
                     // every subdirectory of the tree after the start directory.
-                    case -1:
+                    case ScanDirectories.All:
                         yield return startDirectory;
                         foreach (var directory in System.IO.Directory.EnumerateDirectories(startDirectory, "*", new EnumerationOptions { IgnoreInaccessible = true, AttributesToSkip = 0, RecurseSubdirectories = true }))
                         {
@@ -1463,7 +1463,7 @@ namespace VSTScan
                         }
 
                         yield break;
-                    case 0:
+                    case ScanDirectories.TopOnly:
                         yield return startDirectory;
                         yield break;
                 }
