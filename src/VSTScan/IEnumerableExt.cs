@@ -2,8 +2,6 @@
  * Wraps a single value in a one-element sequence, which is produced lazily when enumerated.
  */
 using System.Collections.Generic;
-using System.Runtime.CompilerServices;
-using static System.Runtime.CompilerServices.RuntimeHelpers;
 
 // See https://stackoverflow.com/a/1577823
 

@@ -137,7 +137,6 @@ namespace VSTScan
                         {
                             Console.WriteLine($"Named Pipe Client ({strPipeName}): Waiting to connect to named pipe '{strPipeName}'.");
                         }
-                        uint loopCounter = 1;
                         // Each Connect attempt waits up to pipeConnectTimeoutInMS. A timeout is
                         // swallowed and retried for as long as the helper process is alive, so a
                         // live helper that never opens the pipe keeps this loop running.
@@ -160,7 +159,6 @@ namespace VSTScan
                                     return;
                                 }
                             }
-                            loopCounter += 1;
                         } while (!pipeClient.IsConnected);
                     }
                     else
